@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using SuperApi;
+using UnityEngine;
+using Xunit;
+
+// The engine and the page are static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SuperApi.Tests
+{
+	public class KongregateTests
+	{
+		const string Guest = "{id: 0, username: 'Guest', token: ''}";
+
+		/// <summary>
+		/// A fresh world: the page script reloaded with the given player, and a new Kongregate
+		/// object, connected by one frame unless told not to.
+		/// </summary>
+		static void World(string player = Guest, bool connect = true)
+		{
+			Application.ExternalEval(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "kongregate.js")));
+			Application.ExternalEval("portal.player = " + player);
+			new GameObject("Kongregate", typeof(Kongregate));
+			if (connect)
+				Application.Frame();
+		}
+
+		static string Page(string expression)
+		{
+			return Application.page.Evaluate(expression).ToString();
+		}
+
+		[Fact]
+		public void ConnectingReadsThePlayersAccount()
+		{
+			World("{id: 42, username: 'Alice', token: 'secret'}");
+			Assert.True(Kongregate.IsInitialized());
+			Assert.Equal("42", Kongregate.GetUserId());
+			Assert.Equal("Alice", Kongregate.GetUserName());
+			Assert.Equal("secret", Kongregate.GetGameAuthToken());
+			Assert.False(Kongregate.IsGuest());
+
+			World();
+			Assert.True(Kongregate.IsGuest());
+		}
+	}
+}
