@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using Jint;
 using Jint.Native;
+using Jint.Runtime.Interop;
 
 namespace UnityEngine
 {
@@ -123,10 +124,18 @@ namespace UnityEngine
 		/// The portal page: console.log writes a line to stdout, and unity.SendMessage queues a
 		/// message for the next frame.
 		/// </summary>
-		public static readonly Engine page = new Engine()
-			.SetValue("console", new { log = new Action<JsValue>(Console.WriteLine) })
-			.SetValue("unity", new { SendMessage = new Action<string, string, object>((objectName, methodName, value) =>
+		public static readonly Engine page = new Engine();
+
+		static Application()
+		{
+			page.SetValue("console", new { log = new ClrFunction(page, "log", (thisObject, arguments) =>
+			{
+				Console.WriteLine(string.Join<JsValue>(" ", arguments));
+				return JsValue.Undefined;
+			}) });
+			page.SetValue("unity", new { SendMessage = new Action<string, string, object>((objectName, methodName, value) =>
 				messages.Enqueue(new Message { objectName = objectName, methodName = methodName, value = value })) });
+		}
 
 		public static void ExternalEval(string script)
 		{
