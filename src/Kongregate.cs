@@ -217,11 +217,11 @@ namespace SuperApi
 			function submitStatistic(name, value){kongregate.stats.submit(name, value);}
 			function purchaseItems(items){kongregate.mtx.purchaseItems(items, onPurchaseResult);}
 			function useItemInstance(item){kongregate.mtx.useItemInstance(item, onUseResult);}
-			function getUserItems(){sendMessage('Logging', 'Getting User Items');kongregate.mtx.requestUserItemList(null, onUserItems);}
+			function getUserItems(){sendMessage('InstanceLogging', 'Getting User Items');kongregate.mtx.requestUserItemList(null, onUserItems);}
 			function onUserItems(result){if (result.success){var items = '';for (var i = 0; i < result.data.length; i++){items += result.data[i].id;items += ':';items += result.data[i].identifier;items += ':';items += result.data[i].data;items += ':';items += result.data[i].remaining_uses;if (i < result.data.length - 1)items += ',';}sendMessage('SetUserItems', items);}}
 			function onPurchaseResult(result){if (result.success){sendMessage('OnPurchaseItemsResult', 'true');}else{sendMessage('OnPurchaseItemsResult', 'false');}}
 			function onUseResult(result){if (result.success){sendMessage('OnUseItemResult', 'true');}else{sendMessage('OnUseItemResult', 'false');}}
-			function onPlayerMessage(fbinstance, event){console.log(fbinstance);console.log(event); sendMessage('InstanceLogging', JSON.stringify(event));}
+			function onPlayerMessage(fbinstance, event){console.log(fbinstance);console.log(event); sendMessage('OnPlayerMessageReceived', JSON.stringify(event));}
 			function onTabShown(event){sendMessage('InstanceLogging', 'onTabShown');}
 				function sendMessage(methodName, message){kongregateUnitySupport.getUnityObject().SendMessage('Kongregate', methodName, message);}
 			");
@@ -438,8 +438,8 @@ namespace SuperApi
         #region Kongregate Chat API Methods
 
         /// <summary>
-        /// Replaces any earlier listener. The wired onPlayerMessage only writes to the log, so
-        /// nothing shown calls OnPlayerMessageReceived.
+        /// Replaces any earlier listener. The wired onPlayerMessage hands the JSON of each chat
+        /// event on to OnPlayerMessageReceived.
         /// </summary>
         public static void AddMessageReceivedListener(UnityAction<string> eventCallback)
         {
@@ -511,7 +511,7 @@ namespace SuperApi
         #region Kongregate Callbacks
 
         /// <summary>
-        /// An empty reply still makes one entry, and fewer than four ':' fields throw
+        /// An empty reply gives an empty array. Fewer than four ':' fields throw
         /// IndexOutOfRangeException before isProcessing is cleared. The onUserItems script sends
         /// nothing on failure, so the request then stays pending.
         /// </summary>
@@ -520,7 +520,7 @@ namespace SuperApi
             string logPhrase = items.ToString();
             Logging("Get Purchased Items callback received.");
             Logging("Purchased Items: " + logPhrase);
-            string[] items1 = items.ToString().Split(',');
+            string[] items1 = logPhrase.Length == 0 ? new string[0] : items.ToString().Split(',');
             purchasedItems = new ItemInstance[items1.Length];
             for (int i = 0; i < items1.Length; i++)
             {

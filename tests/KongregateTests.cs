@@ -44,5 +44,50 @@ namespace SuperApi.Tests
 			World();
 			Assert.True(Kongregate.IsGuest());
 		}
+
+		[Fact]
+		public void AChatMessageReachesTheListener()
+		{
+			World();
+			string heard = null;
+			Kongregate.AddMessageReceivedListener(message => heard = message);
+			Application.ExternalEval("portal.say('Bob', 'hello')");
+			Application.Frame();
+			Assert.Equal("{\"data\":{\"username\":\"Bob\",\"message\":\"hello\"}}", heard);
+		}
+
+		[Fact]
+		public void TheItemListComesBack()
+		{
+			World();
+			Application.ExternalEval("portal.items = [{id: 7, identifier: 'sword', data: 'sharp', remaining_uses: 3}, {id: 8, identifier: 'potion', data: '', remaining_uses: 1}]");
+			ItemInstance[] items = null;
+			Kongregate.RequestUserItemList(list => items = list);
+			Application.Frame();
+
+			Assert.Equal(2, items.Length);
+			Assert.Equal(7, items[0].GetInstanceId());
+			Assert.Equal("sword", items[0].GetIdentifier());
+			Assert.Equal("sharp", items[0].GetMetadata());
+			Assert.Equal(3, items[0].GetRemainingUses());
+			Assert.Equal("potion", items[1].GetIdentifier());
+			Assert.Same(items, Kongregate.GetPurchasedItems());
+			Assert.Contains("Getting User Items\n", Kongregate.GetLog());
+		}
+
+		[Fact]
+		public void NoOwnedItemsGiveAnEmptyListAndFreeTheNextRequest()
+		{
+			World();
+			ItemInstance[] items = null;
+			Kongregate.RequestUserItemList(list => items = list);
+			Application.Frame();
+			Assert.Empty(items);
+
+			items = null;
+			Kongregate.RequestUserItemList(list => items = list);
+			Application.Frame();
+			Assert.Empty(items);
+		}
 	}
 }
