@@ -89,5 +89,126 @@ namespace SuperApi.Tests
 			Application.Frame();
 			Assert.Empty(items);
 		}
+
+		[Fact]
+		public void APageLineLandsInTheLogUntilCleared()
+		{
+			World();
+			Application.ExternalEval("sendMessage('InstanceLogging', 'from the page')");
+			Application.Frame();
+			Assert.EndsWith("from the page\n", Kongregate.GetLog());
+
+			Kongregate.ClearLog();
+			Assert.Equal("", Kongregate.GetLog());
+		}
+
+		[Fact]
+		public void TheSignInAndRegistrationBoxesShow()
+		{
+			World();
+			Kongregate.ShowSignInBox();
+			Kongregate.ShowRegistrationBox();
+			Assert.Equal("showSignInBox []|showRegistrationBox []", Page("portal.shown.join('|')"));
+		}
+
+		[Fact]
+		public void AStatisticReachesThePageWithItsNameUnchanged()
+		{
+			World();
+			Kongregate.SubmitStatistic("it's a\\b", "42");
+			Assert.Equal("42", Page("portal.stats[\"it's a\\\\b\"]"));
+		}
+
+		[Fact]
+		public void TheChatTabMessagesAndCanvasTextShow()
+		{
+			World();
+			Kongregate.ShowCustomTab("Tab", "About", 0.5);
+			Kongregate.CloseCustomTab();
+			Kongregate.DisplayMessage("hello", "Bob");
+			Kongregate.DisplayCanvasText();
+			Assert.Equal("showTab [\"Tab\",\"About\",{\"size\":0.5}]|closeTab []|displayMessage [\"hello\",\"Bob\"]|"
+				+ "displayCanvasText [\"Text\",\"Testing123\",{\"x\":0,\"y\":0},{\"font\":\"Verdana\",\"size\":12,\"color\":8370175}]",
+				Page("portal.shown.join('|')"));
+		}
+
+		[Fact]
+		public void TheKredsDialogsShow()
+		{
+			World();
+			Kongregate.ShowReloadKredsDialog();
+			Kongregate.ShowMobileReloadKredsDialog();
+			Assert.Equal("showKredPurchaseDialog [\"offers\"]|showKredPurchaseDialog [\"mobile\"]", Page("portal.shown.join('|')"));
+		}
+
+		[Fact]
+		public void TheFeedPostAndShoutBoxesShow()
+		{
+			World();
+			Kongregate.ShowFeedPostBox("I won");
+			Kongregate.ShowFeedPostBoxWithImage("I won", "http://localhost/won.png");
+			Kongregate.ShowShoutBox("Hi all");
+			Assert.Equal("showFeedPostBox [\"I won\"]|showFeedPostBox [{\"content\":\"I won\",\"image_uri\":\"http://localhost/won.png\"}]|showShoutBox [\"Hi all\"]",
+				Page("portal.shown.join('|')"));
+		}
+
+		[Fact]
+		public void PurchasesAreOwnedOnlyWhenPaid()
+		{
+			World();
+			bool? result = null;
+			Kongregate.PurchaseItem("sword", success => result = success);
+			Application.Frame();
+			Assert.False(result);
+			Assert.Equal("0", Page("portal.items.length"));
+
+			Application.ExternalEval("portal.paid = true");
+			Kongregate.PurchaseItem("sword", success => result = success);
+			Application.Frame();
+			Assert.True(result);
+			result = null;
+			Kongregate.PurchaseItems(new[] { "shield", "potion" }, success => result = success);
+			Application.Frame();
+			Assert.True(result);
+			Assert.Equal("sword,shield,potion", Page("portal.items.map(function (item) { return item.identifier; }).join()"));
+		}
+
+		[Fact]
+		public void UsingAnItemTakesOneUseOfAnOwnedInstance()
+		{
+			World();
+			Application.ExternalEval("portal.items = [{id: 7, identifier: 'potion', data: '', remaining_uses: 2}]");
+			bool? result = null;
+			Kongregate.UseItemInstance("7", success => result = success);
+			Application.Frame();
+			Assert.True(result);
+			Assert.Equal("1", Page("portal.items[0].remaining_uses"));
+
+			Kongregate.UseItemInstance("8", success => result = success);
+			Application.Frame();
+			Assert.False(result);
+		}
+
+		[Fact]
+		public void ACallBeforeThePageAnswersIsDroppedAndLogged()
+		{
+			World(connect: false);
+			Kongregate.ShowSignInBox();
+			Application.Frame();
+			Assert.Contains("API not available, unable to call: showSignInBox()\n", Kongregate.GetLog());
+			Assert.Equal("0", Page("portal.shown.length"));
+		}
+
+		[Fact]
+		public void AnItemRequestWhileOneIsPendingIsDropped()
+		{
+			World();
+			ItemInstance[] first = null, second = null;
+			Kongregate.RequestUserItemList(list => first = list);
+			Kongregate.RequestUserItemList(list => second = list);
+			Application.Frame();
+			Assert.NotNull(first);
+			Assert.Null(second);
+		}
 	}
 }
