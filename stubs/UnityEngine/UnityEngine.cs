@@ -46,7 +46,6 @@ namespace UnityEngine
 			foreach (Type type in components)
 			{
 				Component component = (Component)Activator.CreateInstance(type);
-				component.name = name;
 				this.components.Add(component);
 				Call(component, "Awake");
 				if (component is Behaviour)
