@@ -189,8 +189,8 @@ namespace SuperApi
 
         /// <summary>
         /// Defines the global page functions that InvokeFunction calls by name. onUserItems joins
-        /// the fields with ':' and the items with ','. SetUserItems splits on those same
-        /// characters, so any ':' or ',' inside an item's data shifts the fields.
+        /// the fields with ':' and the items with ',', and URI-encodes the identifier and data so
+        /// that neither character can appear inside them. SetUserItems splits and decodes them.
         /// </summary>
         void WireAPI()
         {
@@ -218,7 +218,7 @@ namespace SuperApi
 			function purchaseItems(items){kongregate.mtx.purchaseItems(items, onPurchaseResult);}
 			function useItemInstance(item){kongregate.mtx.useItemInstance(item, onUseResult);}
 			function getUserItems(){sendMessage('InstanceLogging', 'Getting User Items');kongregate.mtx.requestUserItemList(null, onUserItems);}
-			function onUserItems(result){if (result.success){var items = '';for (var i = 0; i < result.data.length; i++){items += result.data[i].id;items += ':';items += result.data[i].identifier;items += ':';items += result.data[i].data;items += ':';items += result.data[i].remaining_uses;if (i < result.data.length - 1)items += ',';}sendMessage('SetUserItems', items);}}
+			function onUserItems(result){if (result.success){var items = '';for (var i = 0; i < result.data.length; i++){items += result.data[i].id;items += ':';items += encodeURIComponent(result.data[i].identifier);items += ':';items += encodeURIComponent(result.data[i].data);items += ':';items += result.data[i].remaining_uses;if (i < result.data.length - 1)items += ',';}sendMessage('SetUserItems', items);}}
 			function onPurchaseResult(result){if (result.success){sendMessage('OnPurchaseItemsResult', 'true');}else{sendMessage('OnPurchaseItemsResult', 'false');}}
 			function onUseResult(result){if (result.success){sendMessage('OnUseItemResult', 'true');}else{sendMessage('OnUseItemResult', 'false');}}
 			function onPlayerMessage(fbinstance, event){console.log(fbinstance);console.log(event); sendMessage('OnPlayerMessageReceived', JSON.stringify(event));}
@@ -528,8 +528,8 @@ namespace SuperApi
                 long instanceId;
                 // If parsing fails, the value is 0 and no error is raised.
                 long.TryParse(items2[0], out instanceId);
-                string identifier = items2[1];
-                string metaData = items2[2];
+                string identifier = Uri.UnescapeDataString(items2[1]);
+                string metaData = Uri.UnescapeDataString(items2[2]);
                 int remainingUses;
                 int.TryParse(items2[3], out remainingUses);
                 ItemInstance itemInstance = new ItemInstance(instanceId, identifier, metaData, remainingUses);

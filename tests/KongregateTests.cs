@@ -60,7 +60,7 @@ namespace SuperApi.Tests
 		public void TheItemListComesBack()
 		{
 			World();
-			Application.ExternalEval("portal.items = [{id: 7, identifier: 'sword', data: 'sharp', remaining_uses: 3}, {id: 8, identifier: 'potion', data: '', remaining_uses: 1}]");
+			Application.ExternalEval("portal.items = [{id: 7, identifier: 'sword', data: 'sharp', remaining_uses: 3}, {id: 8, identifier: 'potion', data: 'hp:5,mp:2', remaining_uses: 1}]");
 			ItemInstance[] items = null;
 			Kongregate.RequestUserItemList(list => items = list);
 			Application.Frame();
@@ -71,6 +71,8 @@ namespace SuperApi.Tests
 			Assert.Equal("sharp", items[0].GetMetadata());
 			Assert.Equal(3, items[0].GetRemainingUses());
 			Assert.Equal("potion", items[1].GetIdentifier());
+			Assert.Equal("hp:5,mp:2", items[1].GetMetadata());
+			Assert.Equal(1, items[1].GetRemainingUses());
 			Assert.Same(items, Kongregate.GetPurchasedItems());
 			Assert.Contains("Getting User Items\n", Kongregate.GetLog());
 		}
