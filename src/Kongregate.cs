@@ -38,8 +38,8 @@ namespace SuperApi
         bool isGuest = false;
         /// <summary>
         /// Set when an item request starts and cleared only by SetUserItems, OnPurchaseItemsResult
-        /// or OnUseItemResult. While it is set, item calls are silently dropped. If a request never
-        /// calls back, it stays set.
+        /// or OnUseItemResult, or by InvokeFunction when it drops the request. While it is set, item
+        /// calls are silently dropped. If a sent request never calls back, it stays set.
         /// </summary>
         bool isProcessing = false;
         /// <summary>
@@ -272,8 +272,9 @@ namespace SuperApi
         }
         /// <summary>
         /// Drops the call when the API is not initialized, with no queueing, so any request made
-        /// before OnKongregateAPIInit is lost. With a callback name, the script result is turned
-        /// into a string and sent back to that method.
+        /// before OnKongregateAPIInit is lost; nothing is then pending, so isProcessing is cleared.
+        /// With a callback name, the script result is turned into a string and sent back to that
+        /// method.
         /// </summary>
         void InvokeFunction(string functionName, string callbackFunctionName)
         {
@@ -296,6 +297,7 @@ namespace SuperApi
             else
             {
                 Logging("API not available, unable to call: " + functionName);
+                isProcessing = false;
             }
         }
         #endregion

@@ -196,9 +196,16 @@ namespace SuperApi.Tests
 		{
 			World(connect: false);
 			Kongregate.ShowSignInBox();
+			Kongregate.RequestUserItemList(list => { });
 			Application.Frame();
 			Assert.Contains("API not available, unable to call: showSignInBox()\n", Kongregate.GetLog());
 			Assert.Equal("0", Page("portal.shown.length"));
+
+			// The dropped item request leaves none pending, so the next one is sent.
+			ItemInstance[] items = null;
+			Kongregate.RequestUserItemList(list => items = list);
+			Application.Frame();
+			Assert.Empty(items);
 		}
 
 		[Fact]
