@@ -459,9 +459,9 @@ namespace SuperApi
         public static void ShowCustomTab(string tabName, string tabDesc, double canvasSize)
         {
             Logging(string.Format("Attempting to Show Tab with [Name: " + tabName + "] [Desc: " + tabDesc + "] [Size: " + canvasSize + "]"));
-            // The size goes through double.ToString with the current culture, so a locale that
-            // uses a comma decimal separator yields invalid script.
-            Instance.InvokeFunction(string.Format(@"showTab('{0}', '{1}', {2})", EscapeForScript(tabName), EscapeForScript(tabDesc), "{size:" + canvasSize.ToString() + "}"));
+            // The size is written with the invariant culture, so the script always gets a '.'
+            // decimal point.
+            Instance.InvokeFunction(string.Format(@"showTab('{0}', '{1}', {2})", EscapeForScript(tabName), EscapeForScript(tabDesc), "{size:" + canvasSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}"));
         }
 
         public static void CloseCustomTab()
