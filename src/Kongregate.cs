@@ -519,21 +519,21 @@ namespace SuperApi
         /// </summary>
         public void SetUserItems(object items)
         {
-            string logPhrase = items.ToString();
+            string itemsText = items.ToString();
             Logging("Get Purchased Items callback received.");
-            Logging("Purchased Items: " + logPhrase);
-            string[] items1 = logPhrase.Length == 0 ? new string[0] : items.ToString().Split(',');
-            purchasedItems = new ItemInstance[items1.Length];
-            for (int i = 0; i < items1.Length; i++)
+            Logging("Purchased Items: " + itemsText);
+            string[] itemEntries = itemsText.Length == 0 ? new string[0] : itemsText.Split(',');
+            purchasedItems = new ItemInstance[itemEntries.Length];
+            for (int i = 0; i < itemEntries.Length; i++)
             {
-                string[] items2 = items1[i].Split(':');
+                string[] itemFields = itemEntries[i].Split(':');
                 long instanceId;
                 // If parsing fails, the value is 0 and no error is raised.
-                long.TryParse(items2[0], out instanceId);
-                string identifier = Uri.UnescapeDataString(items2[1]);
-                string metaData = Uri.UnescapeDataString(items2[2]);
+                long.TryParse(itemFields[0], out instanceId);
+                string identifier = Uri.UnescapeDataString(itemFields[1]);
+                string metaData = Uri.UnescapeDataString(itemFields[2]);
                 int remainingUses;
-                int.TryParse(items2[3], out remainingUses);
+                int.TryParse(itemFields[3], out remainingUses);
                 ItemInstance itemInstance = new ItemInstance(instanceId, identifier, metaData, remainingUses);
                 purchasedItems[i] = itemInstance;
             }
