@@ -50,10 +50,7 @@ namespace SuperApi
 
         public static string GetLog()
         {
-            SuperApi.Kongregate kongregateObj = SuperApi.Kongregate.Instance;
-
-
-            return kongregateObj.latestLog;
+            return SuperApi.Kongregate.Instance.latestLog;
         }
 
         /// <summary>
@@ -103,34 +100,22 @@ namespace SuperApi
 
         public static string GetUserId()
         {
-            SuperApi.Kongregate kongregateObj = SuperApi.Kongregate.Instance;
-
-
-            return kongregateObj.userId;
+            return SuperApi.Kongregate.Instance.userId;
         }
 
         public static string GetUserName()
         {
-            SuperApi.Kongregate kongregateObj = SuperApi.Kongregate.Instance;
-
-
-            return kongregateObj.userName;
+            return SuperApi.Kongregate.Instance.userName;
         }
 
         public static string GetGameAuthToken()
         {
-            SuperApi.Kongregate kongregateObj = SuperApi.Kongregate.Instance;
-
-
-            return kongregateObj.gameAuthToken;
+            return SuperApi.Kongregate.Instance.gameAuthToken;
         }
 
         public static bool IsGuest()
         {
-            SuperApi.Kongregate kongregateObj = SuperApi.Kongregate.Instance;
-
-
-            return kongregateObj.isGuest;
+            return SuperApi.Kongregate.Instance.isGuest;
         }
 
         //IMPORTANT: You MUST call the Kongregate.RequestUserItemList(callback) method and wait for it to return before calling 
@@ -534,8 +519,7 @@ namespace SuperApi
                 string metaData = Uri.UnescapeDataString(itemFields[2]);
                 int remainingUses;
                 int.TryParse(itemFields[3], out remainingUses);
-                ItemInstance itemInstance = new ItemInstance(instanceId, identifier, metaData, remainingUses);
-                purchasedItems[i] = itemInstance;
+                purchasedItems[i] = new ItemInstance(instanceId, identifier, metaData, remainingUses);
             }
 
             getPurchasedItemsReturned = true;
