@@ -381,7 +381,7 @@ namespace SuperApi
 
 				// Unlike RequestUserItemList, the listener is registered before the script call
 				// here.
-				Instance.InvokeFunction(string.Format("purchaseItems([\'{0}\'])", EscapeForScript(itemId)));
+				Instance.InvokeFunction(string.Format("purchaseItems(['{0}'])", EscapeForScript(itemId)));
 			}
         }
 
@@ -430,7 +430,7 @@ namespace SuperApi
         /// </summary>
         public static void AddMessageReceivedListener(UnityAction<string> eventCallback)
         {
-            Logging(string.Format("Attempting to Add Message Received Listener"));
+            Logging("Attempting to Add Message Received Listener");
 
             if (Instance.onPlayerMessageReceivedEvent == null)
                 Instance.onPlayerMessageReceivedEvent = new OnPlayerMessageReceivedEvent();
@@ -438,7 +438,7 @@ namespace SuperApi
                 Instance.onPlayerMessageReceivedEvent.RemoveAllListeners();
 
             Instance.onPlayerMessageReceivedEvent.AddListener(eventCallback);
-            Instance.InvokeFunction(string.Format("addMessageListener()"));
+            Instance.InvokeFunction("addMessageListener()");
         }
 
         public static void ShowCustomTab(string tabName, string tabDesc, double canvasSize)
@@ -451,8 +451,8 @@ namespace SuperApi
 
         public static void CloseCustomTab()
         {
-            Logging(string.Format("Attempting to Close Tab"));
-            Instance.InvokeFunction(string.Format(@"closeTab()"));
+            Logging("Attempting to Close Tab");
+            Instance.InvokeFunction("closeTab()");
         }
 
         public static void DisplayMessage(string message, string name)
@@ -463,14 +463,14 @@ namespace SuperApi
 
         public static void ShowReloadKredsDialog()
         {
-            Logging(string.Format("Attempting to Show Reload Kreds Dialog"));
-            Instance.InvokeFunction(string.Format(@"reloadKreds('offers')"));
+            Logging("Attempting to Show Reload Kreds Dialog");
+            Instance.InvokeFunction("reloadKreds('offers')");
         }
 
         public static void ShowMobileReloadKredsDialog()
         {
-            Logging(string.Format("Attempting to Show Mobile Reload Kreds Dialog"));
-            Instance.InvokeFunction(string.Format(@"reloadKreds('mobile')"));
+            Logging("Attempting to Show Mobile Reload Kreds Dialog");
+            Instance.InvokeFunction("reloadKreds('mobile')");
         }
 
         public static void ShowFeedPostBox(string feedMessage)
